@@ -1,0 +1,4 @@
+CREATE TABLE Equipment (Id INTEGER PRIMARY KEY, Name TEXT, ConnectionInfo TEXT);
+CREATE TABLE Document (Id INTEGER PRIMARY KEY, Name TEXT, FileName TEXT, Ext TEXT);
+CREATE TABLE EquipmentData (Id INTEGER PRIMARY KEY, Name TEXT, Path TEXT, EquipmentId INTEGER REFERENCES Equipment,
+    EquipmentDataStatus INTEGER, DocumentId INTEGER REFERENCES Document);
