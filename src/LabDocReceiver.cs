@@ -76,13 +76,12 @@ namespace LaboratoryDataReceiver
             ed.EquipmentDataStatus = EquipmentDataStatus.New;
             try
             {
-                string folder = Config.GetConfigValue("UploadPart", false) +
-                    ed.Equipment.Name + "/" + DateTime.Now.ToString("yyyyMM");
+                string folder = ed.Path;
                 File.WriteAllBytes(ResolveInFolder(folder, ed.Name + "." + FileExt), fileContent);
                 Document document = new Document()
                 {
                     Name = ed.Name,
-                    FileName = ed.Equipment.Name + "/" + DateTime.Now.ToString("yyyyMM") + "/" + ed.Name,
+                    FileName = ed.Equipment.Name + "/" + Path.GetFileName(ed.Path) + "/" + ed.Name,
                     Ext = FileExt
                 };
                 document.Insert(document, "Created", conn, user);

@@ -19,11 +19,15 @@ public class LabDocReceiverTests
         {
             Directory.Delete("uploads", true);
         }
+        Sql(File.ReadAllText("../../../../stubs/schema.sql") + "INSERT INTO Equipment (Name, ConnectionInfo) VALUES ('Analyzer', 'COM3');");
+    }
+
+    private static void Sql(string text)
+    {
         using (SqliteConnection conn = new SqliteConnection("Data Source=LabDoc.db"))
         {
             conn.Open();
-            new SqliteCommand(File.ReadAllText("../../../../stubs/schema.sql") +
-                "INSERT INTO Equipment (Name, ConnectionInfo) VALUES ('Analyzer', 'COM3');", conn).ExecuteNonQuery();
+            new SqliteCommand(text, conn).ExecuteNonQuery();
         }
     }
 
@@ -59,6 +63,13 @@ public class LabDocReceiverTests
         EquipmentData ed = Load(id);
         Assert.Equal(EquipmentDataStatus.New, ed.EquipmentDataStatus);
         Assert.Equal("r Analyzer/" + month + "/r pdf", ed.Document.Name + " " + ed.Document.FileName + " " + ed.Document.Ext);
+
+        id = receiver.InitFileTransfer("1", "o");
+        Directory.CreateDirectory("uploads/Analyzer/200001");
+        Sql("UPDATE EquipmentData SET Path = 'uploads/Analyzer/200001'");
+        receiver.SendFile(new byte[] { 7 }, id, "pdf");
+        Assert.True(File.Exists("uploads/Analyzer/200001/o.pdf"));
+        Assert.Equal("Analyzer/200001/o", Load(id).Document.FileName);
 
         id = receiver.InitFileTransfer("1", "../x");
         Assert.Throws<ArgumentException>(() => receiver.SendFile(new byte[] { 7 }, id, "pdf"));
