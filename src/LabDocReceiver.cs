@@ -76,8 +76,7 @@ namespace LaboratoryDataReceiver
             ed.EquipmentDataStatus = EquipmentDataStatus.New;
             try
             {
-                string folder = ed.Path;
-                File.WriteAllBytes(ResolveInFolder(folder, ed.Name + "." + FileExt), fileContent);
+                File.WriteAllBytes(ResolveInFolder(ed.Path, ed.Name + "." + FileExt), fileContent);
                 Document document = new Document()
                 {
                     Name = ed.Name,
@@ -121,7 +120,7 @@ namespace LaboratoryDataReceiver
             EquipmentData ed = new EquipmentData(EquipmentDataId);
             try
             {
-                ed.PopulateOne(ed, false, new User(1), DataBase.ConnectionFromContext());
+                ed.PopulateOne(ed, false, user, conn);
                 ed.EquipmentDataStatus = EquipmentDataStatus.TransferError;
                 ed.Update(ed, LIB.AdvancedProperties.DisplayModeFlag.Full, "Updated", conn, user, null);
             }
