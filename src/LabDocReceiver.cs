@@ -54,9 +54,9 @@ namespace LaboratoryDataReceiver
                     {
                         ExceptionManagement.HandleExceptionByAPI(ex, ctx);
                     }
-                    catch (Exception eexx)
+                    catch (Exception apiEx)
                     {
-                        General.TraceWarn(eexx.ToString());
+                        General.TraceWarn(apiEx.ToString());
                     }
                 }
             }
@@ -99,9 +99,9 @@ namespace LaboratoryDataReceiver
                     {
                         ExceptionManagement.HandleExceptionByAPI(ex, ctx);
                     }
-                    catch (Exception eexx)
+                    catch (Exception apiEx)
                     {
-                        General.TraceWarn(eexx.ToString());
+                        General.TraceWarn(apiEx.ToString());
                     }
                 }
                 throw ex;
@@ -135,9 +135,9 @@ namespace LaboratoryDataReceiver
                     {
                         ExceptionManagement.HandleExceptionByAPI(ex, ctx);
                     }
-                    catch (Exception eexx)
+                    catch (Exception apiEx)
                     {
-                        General.TraceWarn(eexx.ToString());
+                        General.TraceWarn(apiEx.ToString());
                     }
                 }
                 throw ex;
@@ -185,9 +185,9 @@ namespace LaboratoryDataReceiver
                     {
                         ExceptionManagement.HandleExceptionByAPI(ex, ctx);
                     }
-                    catch (Exception eexx)
+                    catch (Exception apiEx)
                     {
-                        General.TraceWarn(eexx.ToString());
+                        General.TraceWarn(apiEx.ToString());
                     }
                 }
                 throw ex;
